@@ -50,7 +50,7 @@ namespace Zalsabex.Exceptions
 
                         // Invoked through reflection on the exception instance with no arguments;
                         // the result is expected to be a string.
-                        brooScriptStackTrace = (string)brooScriptException.GetMethod("GetBrooScriptStackTrace").Invoke(objException, new object[0] { });
+                        brooScriptStackTrace = (string)brooScriptException.GetMethod("GetBrooScriptStackTrace").Invoke(objException, new object[0]);
 
                         break;
                     }
@@ -194,8 +194,8 @@ namespace Zalsabex.Exceptions
                 sb.AppendLine(Eldelin.Debug.UserId);
             }
             sb.Append("Zalsabex Version:       ");
-            sb.AppendLine((String)Eldelin.Debug.Version);
-            sb.AppendFormat("OS Version:            {0}\n", Utils.OSVersion); ;
+            sb.AppendLine(Eldelin.Debug.Version);
+            sb.AppendFormat("OS Version:            {0}\n", Utils.OSVersion);
             sb.Append("Mono Version:          ");
             sb.AppendLine(_GetMonoVersion());
 
