@@ -35,7 +35,7 @@ namespace Zalsabex.Exceptions
             {
                 // The script runtime is found by assembly name at run time, so this file needs no
                 // compile-time reference to it.
-                foreach (System.Reflection.Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
+                foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
                 {
                     if (asm.GetName().Name == "Broo.Runtime")
                     {
@@ -380,7 +380,7 @@ namespace Zalsabex.Exceptions
             int intParam;
 
             // Build method name
-            System.Reflection.MethodBase mb = sf.GetMethod();
+            MethodBase mb = sf.GetMethod();
             // GetMethod can return null, and then the frame is written as UNKNOWN.
             if (mb == null)
             {
@@ -399,10 +399,10 @@ namespace Zalsabex.Exceptions
                 sb.Append(mb.Name);
 
                 // Build method parameters
-                System.Reflection.ParameterInfo[] objParameters = sf.GetMethod().GetParameters();
+                ParameterInfo[] objParameters = sf.GetMethod().GetParameters();
                 sb.Append("(");
                 intParam = 0;
-                foreach (System.Reflection.ParameterInfo objParameter in objParameters)
+                foreach (ParameterInfo objParameter in objParameters)
                 {
                     intParam += 1;
                     // A comma separator goes before every parameter except the first.
@@ -506,7 +506,7 @@ namespace Zalsabex.Exceptions
             {
                 // GetDisplayName is a private static member, so the lookup must name both binding
                 // flags.
-                var getDisplayName = monoRuntime.GetMethod("GetDisplayName", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+                var getDisplayName = monoRuntime.GetMethod("GetDisplayName", BindingFlags.Static | BindingFlags.NonPublic);
                 if (getDisplayName != null)
                 {
                     return getDisplayName.Invoke(null, null).ToString();
