@@ -179,11 +179,11 @@ namespace Zalsabex.Exceptions
             var now = DateTimeOffset.Now;
             // The offset is rendered as signed hours and unsigned minutes, e.g. -5h30m gives
             // "-05:30" and +1h gives "+01:00".
-            string asString = string.Format("{0}:{1}", now.Offset.Hours.ToString("+00;-00"), Math.Abs(now.Offset.Minutes).ToString("00"));
+            string offset = string.Format("{0}:{1}", now.Offset.Hours.ToString("+00;-00"), Math.Abs(now.Offset.Minutes).ToString("00"));
             sb.Append("Local Time:            ");
             // Month comes before day, each zero-padded to two digits, followed by the offset built
             // above.
-            sb.AppendFormat("{0:00}/{1:00}/{2:0000} {3:00}:{4:00}:{5:00} {6}\n", now.Month, now.Day, now.Year, now.Hour, now.Minute, now.Second, asString);
+            sb.AppendFormat("{0:00}/{1:00}/{2:0000} {3:00}:{4:00}:{5:00} {6}\n", now.Month, now.Day, now.Year, now.Hour, now.Minute, now.Second, offset);
 
             sb.Append("Device Serial Number:  ");
             sb.AppendLine(Eldelin.Debug.SerialNumber);
